@@ -44,9 +44,10 @@ class Session(TcpClient client, string pg)
                 {
                     switch (type)
                     {
+                        // PRELOGIN: VERSION (15.0.2000) and ENCRYPTION = not supported, so the login comes in clear.
                         case 0x12: w.Write([0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 2]); break;
                         case 0x10: Login(); break;
-                        case 0x01: Execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), []); break;
+                        case 0x01: Execute(Encoding.Unicode.GetString(message[BitConverter.ToInt32(message)..]), []); break;
                         case 0x03: Rpc(message); break;
                         case 0x0E: Transaction(message); break;
                         default: throw new NotSupportedException($"TDS packet type 0x{type:X2}");
@@ -54,6 +55,7 @@ class Session(TcpClient client, string pg)
                 }
                 catch (Exception e) when (e is not IOException)
                 {
+                    // ERROR: number, state, class 16 (SqlException), the message, server, procedure, line.
                     reply.SetLength(0);
                     Token(0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.Write((ushort)e.Message.Length); b.Write(Encoding.Unicode.GetBytes(e.Message)); Name(b, "backend"); Name(b, ""); b.Write(1); });
                     Done(2, 0);
@@ -133,6 +135,24 @@ class Session(TcpClient client, string pg)
 
     void Execute(string sql, NpgsqlParameter[] values)
     {
+        if (transaction == 0)
+        {
+            Results(sql, values);
+            return;
+        }
+        // SQL Server undoes only the statement that fails and keeps the transaction open; a savepoint does so here.
+        Run("savepoint statement");
+        try { Results(sql, values); }
+        catch
+        {
+            Run("rollback to savepoint statement");
+            throw;
+        }
+        Run("release savepoint statement");
+    }
+
+    void Results(string sql, NpgsqlParameter[] values)
+    {
         using var command = new NpgsqlCommand(Top(sql), db);
         command.Parameters.AddRange(values);
         using var r = command.ExecuteReader();
@@ -176,17 +196,23 @@ class Session(TcpClient client, string pg)
     void Transaction(byte[] message)
     {
         var request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message));
-        using (var command = new NpgsqlCommand(request == 5 ? "begin" : request == 7 ? "commit" : "rollback", db)) command.ExecuteNonQuery();
-        if (request == 5) transaction = Interlocked.Increment(ref lastTransaction);
-        Token(0xE3, b =>
-        {
-            b.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
-            if (request != 5) b.Write((byte)0);
-            b.Write((byte)8);
-            b.Write(transaction);
-            if (request == 5) b.Write((byte)0);
-        });
+        Run(request == 5 ? "begin" : request == 7 ? "commit" : "rollback");
+        var old = transaction;
+        transaction = request == 5 ? Interlocked.Increment(ref lastTransaction) : 0;
+        Token(0xE3, b => { b.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10)); Descriptor(b, transaction); Descriptor(b, old); });
         Done(0, 0);
+    }
+
+    static void Descriptor(BinaryWriter b, long id)
+    {
+        b.Write((byte)(id == 0 ? 0 : 8));
+        if (id != 0) b.Write(id);
+    }
+
+    void Run(string sql)
+    {
+        using var command = new NpgsqlCommand(sql, db);
+        command.ExecuteNonQuery();
     }
 
     /// <summary>Moves each "top N" to a "limit N" at the end of its select, inside its parentheses when it is a subquery.</summary>

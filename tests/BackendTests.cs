@@ -144,7 +144,10 @@ public class BackendTests
     }
 }
 
-/// <summary>The web host's part: an ASP.NET application domain over tests/ (Web.config, bin/), serving one request at a time.</summary>
+/// <summary>
+/// The web host's part: an ASP.NET application domain over tests/ (Web.config, bin/), serving one request at a time.
+/// Once System.Web's runtime starts, Mono reads the configuration as a site does, so Jpage runs where a site runs it.
+/// </summary>
 public class Site : MarshalByRefObject
 {
     /// <summary>pageBuild over a table, key field id, page size 3, where grp = @g when grp is given: the ids, the total it stored and the pager.</summary>
