@@ -4,8 +4,15 @@
 set -e
 cd "$(dirname "$0")"
 port=${BACKEND_PORT:-14330}
-read -r version cluster status _ < <(pg_lsclusters -h | awk '{print $1, $2, $4}')
-[ "$status" = online ] || pg_ctlcluster "$version" "$cluster" start
+read -r version cluster pgport status _ < <(pg_lsclusters -h | awk '{print $1, $2, $3, $4}')
+if [ "$status" != online ]; then
+  # A machine made from an image can keep the socket's lock file of a server that no longer runs,
+  # naming a PID that another process has now; PostgreSQL then refuses to start.
+  lock=/var/run/postgresql/.s.PGSQL.$pgport.lock
+  pid=$(head -1 "$lock" 2>/dev/null || true)
+  [ -z "$pid" ] || [ "$(cat "/proc/$pid/comm" 2>/dev/null)" = postgres ] || rm -f "$lock"
+  pg_ctlcluster "$version" "$cluster" start
+fi
 su postgres -c "psql -qc \"alter user postgres password 'backend'\""
 su postgres -c "psql -tAc \"select 1 from pg_database where datname = 'backend'\"" | grep -q 1 || su postgres -c "createdb backend"
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
