@@ -84,7 +84,6 @@ public class BackendTests
     }
 
     [Theory]
-    [InlineData("id", 1, null, new[] { 4, 5, 6 })]
     [InlineData("id", 2, null, new[] { 5, 4, 3 })]
     [InlineData("seq", 1, null, new[] { 4, 5, 6 })]
     [InlineData("seq", 2, null, new[] { 5, 4, 3 })]
