@@ -102,11 +102,11 @@ namespace Norraria
                     {
                         if (pSql[1] != 1)
                         {
-                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + keyField + " < all(select top " + curpage + " " + keyField + " from " + tableName + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
+                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + keyField + " not in(select top " + curpage + " " + keyField + " from " + tableName + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
                         }
                         else
                         {
-                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + keyField + " > all(select top " + curpage + " " + keyField + " from " + tableName + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
+                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + keyField + " not in(select top " + curpage + " " + keyField + " from " + tableName + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
                         }
                     }
                 }
@@ -128,11 +128,11 @@ namespace Norraria
                         //倒序模式
                         if (pSql[1] != 1)
                         {
-                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + strWhere + " and " + keyField + " < all(select top " + curpage + " " + keyField + " from " + tableName + " where " + strWhere + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
+                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + strWhere + " and " + keyField + " not in(select top " + curpage + " " + keyField + " from " + tableName + " where " + strWhere + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
                         }
                         else
                         {
-                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + strWhere + " and " + keyField + " > all(select top " + curpage + " " + keyField + " from " + tableName + " where " + strWhere + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
+                            sql = "select top " + pSql[2] + " " + field + " from " + tableName + " where " + strWhere + " and " + keyField + " not in(select top " + curpage + " " + keyField + " from " + tableName + " where " + strWhere + " order by " + sortField + " " + sord + ") order by " + sortField + " " + sord;
                         }
                     }
                 }

@@ -85,15 +85,16 @@ public class BackendTests
 
     [Theory]
     [InlineData("id", 2, null, new[] { 5, 4, 3 })]
-    [InlineData("seq", 1, null, new[] { 4, 5, 6 })]
-    [InlineData("seq", 2, null, new[] { 5, 4, 3 })]
+    [InlineData("seq", 1, null, new[] { 5, 4, 3 })]
+    [InlineData("seq", 2, null, new[] { 4, 5, 6 })]
     [InlineData("id", 1, "odd", new[] { 7 })]
     [InlineData("id", 2, "odd", new[] { 1 })]
-    [InlineData("seq", 1, "odd", new[] { 7 })]
-    [InlineData("seq", 2, "odd", new[] { 1 })]
+    [InlineData("seq", 1, "odd", new[] { 1 })]
+    [InlineData("seq", 2, "odd", new[] { 7 })]
     public void PageBuildOverTableOnALaterPage(string sortField, int order, string grp, int[] expected)
     {
         Table("t_branch", 8);
+        Jsql.nonQuery("update t_branch set seq = 90 - id * 10", 0);
         var page = site.Page("page=2", "t_branch", sortField, order, grp);
         Assert.Equal(expected, page.Item1);
         Assert.Equal(grp == null ? 8 : 4, page.Item2);
