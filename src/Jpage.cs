@@ -192,17 +192,17 @@ namespace Norraria
                 {
                     iEndIndex = iCount;
                 }
-                //起始下标和结束下标之间的数据为需要的数据为 iString = iBeginIndex；iString < iEndIndex
+                //起始下标和结束下标之间的数据为需要的数据为 iIndex = iBeginIndex；iIndex < iEndIndex
                 //将查询出来的所有记录的起始下标和结束下标构成的记录
                 //剥离出来，另存为一个新datatable返回
 
-                for (int iString = iBeginIndex; iString < iEndIndex; iString++)
+                for (int iIndex = iBeginIndex; iIndex < iEndIndex; iIndex++)
                 {
                     //建一个新行
                     DataRow newrow = ndt_part.NewRow();
-                    DataRow dRow = dt_recordSource.Rows[iString];
+                    DataRow dRow = dt_recordSource.Rows[iIndex];
 
-                    //将dRow行的分离出的数据部分加入outdata的iString-1行的数据集中
+                    //将dRow行的分离出的数据部分加入ndt_part的iIndex-1行的数据集中
                     foreach (DataColumn dclm in dt_recordSource.Columns)
                     {
                         newrow[dclm.ColumnName] = dRow[dclm.ColumnName];
