@@ -168,7 +168,7 @@ namespace Norraria
                         }
                         for (int i = 0; i < sqlCollec.Length; ++i)
                         {
-                            com.CommandText = sqlCollec[i].ToString();
+                            com.CommandText = sqlCollec[i];
                             com.ExecuteNonQuery();
                         }
                         flag = true;
