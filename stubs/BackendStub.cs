@@ -216,7 +216,7 @@ class Session(TcpClient client, string pg)
     }
 
     /// <summary>Moves each "top N" to a "limit N" at the end of its select, inside its parentheses when it is a subquery.</summary>
-    public static string Top(string sql)
+    static string Top(string sql)
     {
         for (Match m; (m = Regex.Match(sql, @"\bselect\s+top\s+(\d+)\s+", RegexOptions.IgnoreCase)).Success;)
         {

@@ -8,7 +8,7 @@ using System.Web.Hosting;
 using Norraria;
 using Xunit;
 
-/// <summary>The jobs of Jsql and Jpage against the stand-in that stubs/start.sh starts; connection string index 0.</summary>
+/// <summary>Jsql and Jpage against the stand-in that stubs/start.sh starts; connection string index 0.</summary>
 public class BackendTests
 {
     static readonly Site site = (Site)ApplicationHost.CreateApplicationHost(typeof(Site), "/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
